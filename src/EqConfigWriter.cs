@@ -28,7 +28,7 @@ namespace CalbeTra.Core
         {
             // useEqemu acts as a 0/1 flag. Only 1 selects the first host, and any other value,
             // such as 2 or -1, selects the second.
-            var host = useEqemu == 1 ? "login.eqemulator.net:5999" : "203.0.113.10:5999";
+            var host = useEqemu == 1 ? PatcherConstants.DefaultEqemuLoginHost : PatcherConstants.DefaultNorderoLoginHost;
             var content = "[LoginServer]\r\nHost=" + host + "\r\n";
 
             try

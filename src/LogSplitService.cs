@@ -107,7 +107,7 @@ namespace CalbeTra.Core
             try
             {
                 if (!TrySplitWithEncoding(logPath, maxSizeBytes, startSplitNumber, Utf8Strict))
-                    TrySplitWithEncoding(logPath, maxSizeBytes, startSplitNumber, Encoding.GetEncoding(1252));
+                    TrySplitWithEncoding(logPath, maxSizeBytes, startSplitNumber, CodePagesEncodingProvider.Instance.GetEncoding(1252));
             }
             catch (Exception ex)
             {
