@@ -3,6 +3,7 @@
  * saving, so a value read as true is saved back as 1.
  */
 using System;
+using System.Globalization;
 using Newtonsoft.Json;
 
 namespace CalbeTra.Core
@@ -21,9 +22,8 @@ namespace CalbeTra.Core
                 case JsonToken.Boolean:
                     return Convert.ToBoolean(reader.Value) ? 1 : 0;
                 case JsonToken.Integer:
-                    // Integers pass through unchanged, so 2 or -5 stay as they are and are not
-                    // narrowed to 0 or 1. Convert.ToInt32 throws on values outside the int range.
-                    return Convert.ToInt32(reader.Value);
+                    // Only 1 is set; 2, -5 or a value beyond the int range map to 0.
+                    return Convert.ToString(reader.Value, CultureInfo.InvariantCulture) == "1" ? 1 : 0;
                 case JsonToken.String:
                 {
                     var text = (reader.Value as string)?.Trim();
@@ -37,14 +37,14 @@ namespace CalbeTra.Core
                         return 0;
                     }
 
-                    // Other numeric strings parse as plain integers, so " 7 " becomes 7 after
-                    // trimming, while text such as yes becomes 0.
+                    // Other numeric strings parse as plain integers, so " 1 " becomes 1 after
+                    // trimming, while " 7 " or text such as yes becomes 0.
                     if (!int.TryParse(text, out var parsed))
                     {
                         return 0;
                     }
 
-                    return parsed;
+                    return parsed == 1 ? 1 : 0;
                 }
                 case JsonToken.Null:
                     return 0;

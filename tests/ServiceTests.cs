@@ -30,6 +30,12 @@ namespace CalbeTra.Core.Tests
             Assert.Contains("\"FirstUse\": 1,", saved);
             Assert.DoesNotContain("ShouldUpdateMaps", saved);
 
+            File.WriteAllText(AppPaths.SettingsPath,
+                "{\"RunAfterPatch\": 0, \"AutoSplit\": 2, \"EnableSound\": \"7\", \"UseEqemu\": 99999999999999999999}");
+            settings = store.Load();
+            Assert.Equal(new[] { 0, 0, 0, 0 },
+                new[] { settings.RunAfterPatch, settings.AutoSplit, settings.EnableSound, settings.UseEqemu });
+
             File.WriteAllText(AppPaths.SettingsPath, "{ not json");
             Assert.Equal(PatcherConstants.DefaultRunAfterPatch, store.Load().RunAfterPatch);
         }
