@@ -102,16 +102,16 @@ namespace CalbeTra.Core
                     result.InitialMismatches = mismatches;
                     if (mismatches.Count > 0)
                     {
-                        int nMismatch = mismatches.Count;
-                        string previewList = nMismatch > 3
-                            ? nMismatch + " executable files did not match."
+                        int mismatchCount = mismatches.Count;
+                        string previewList = mismatchCount > 3
+                            ? mismatchCount + " executable files did not match."
                             : "Problems found: " + string.Join(", ", mismatches);
                         string warnMessage =
                             "Some executable files did not match a stock EverQuest install.\n\n" +
                             previewList + "\n\n" +
                             "Continue patching anyway?";
-                        Report("Validation warning: " + nMismatch + " file(s) mismatched.", -1, PatchProgressKind.Warning);
-                        _log.Warning("Initial validation: " + nMismatch + " file(s) did not match stock EQ fingerprints.");
+                        Report("Validation warning: " + mismatchCount + " file(s) mismatched.", -1, PatchProgressKind.Warning);
+                        _log.Warning("Initial validation: " + mismatchCount + " file(s) did not match stock EQ fingerprints.");
                         bool proceed = _confirmWarning == null || _confirmWarning("EverQuest Validation Warning", warnMessage);
                         if (!proceed)
                         {
@@ -152,19 +152,19 @@ namespace CalbeTra.Core
                 }
 
                 Report("Checking files...", -1, PatchProgressKind.Status);
-                var status2 = _statusChecker.Check(everquestDir, settings, null, progress, ct);
-                if (status2 == null)
+                var status = _statusChecker.Check(everquestDir, settings, null, progress, ct);
+                if (status == null)
                 {
                     Report("Could not read the patch manifest.", -1, PatchProgressKind.Error);
                     result.Message = "Manifest error";
                     return result;
                 }
 
-                var toDownload = status2.MissingFiles.Concat(status2.ChangedFiles).ToList();
+                var toDownload = status.MissingFiles.Concat(status.ChangedFiles).ToList();
                 if (toDownload.Count > 0)
                 {
                     Report("Downloading files to staging area...", -1, PatchProgressKind.Status);
-                    var failed = await _staging.DownloadAsync(toDownload, stagingDir, ct, progress, status2.ExpectedHashes).ConfigureAwait(false);
+                    var failed = await _staging.DownloadAsync(toDownload, stagingDir, ct, progress, status.ExpectedHashes).ConfigureAwait(false);
                     if (ct.IsCancellationRequested)
                     {
                         result.Cancelled = true;
@@ -196,7 +196,7 @@ namespace CalbeTra.Core
                 }
                 else
                 {
-                    finalMessage = "Up to date - " + status2.VerifiedCount + " files verified";
+                    finalMessage = "Up to date - " + status.VerifiedCount + " files verified";
                 }
 
                 ApplyLocalEqConfig(everquestDir, settings);

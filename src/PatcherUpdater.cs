@@ -82,14 +82,14 @@ namespace CalbeTra.Core
 
         public static bool IsGreater(string latest, string current)
         {
-            int[] la, cu;
-            if (!TryParseNumericParts(latest, out la) || !TryParseNumericParts(current, out cu))
+            int[] latestParts, currentParts;
+            if (!TryParseNumericParts(latest, out latestParts) || !TryParseNumericParts(current, out currentParts))
                 return false;
 
             for (int i = 0; i < 3; i++)
             {
-                if (la[i] > cu[i]) return true;
-                if (la[i] < cu[i]) return false;
+                if (latestParts[i] > currentParts[i]) return true;
+                if (latestParts[i] < currentParts[i]) return false;
             }
             return false;
         }
