@@ -25,12 +25,12 @@ namespace CalbeTra.Core
 
         public static string SettingsPath
         {
-            get { return Path.Combine(ConfigDir, "settings.json"); }
+            get { return Path.Combine(ConfigDir, PatcherConstants.SettingsFilename); }
         }
 
         public static string LogPath
         {
-            get { return Path.Combine(ConfigDir, "patcher.log"); }
+            get { return Path.Combine(ConfigDir, PatcherConstants.LogFileName); }
         }
 
         public static string StagingRoot
@@ -46,7 +46,7 @@ namespace CalbeTra.Core
 
         public static string LocalCsvPath
         {
-            get { return Path.Combine(ConfigDir, "nordero_filelist.csv"); }
+            get { return Path.Combine(ConfigDir, PatcherConstants.CsvFilename); }
         }
 
         public static void EnsureConfigDir()

@@ -17,7 +17,7 @@ namespace CalbeTra.Core
         /// Allows only ASCII letters and hyphens; IsValidCharName adds the minimum length of four.
         /// </summary>
         private static readonly Regex ValidName =
-            new Regex(@"^[A-Za-z-]+$", RegexOptions.Compiled);
+            new Regex(PatcherConstants.ValidCharNameRegex, RegexOptions.Compiled);
 
         public static IReadOnlyList<string> ListCharacters(string everquestDir)
         {
@@ -27,7 +27,7 @@ namespace CalbeTra.Core
                 return names;
             }
 
-            const string suffix = "_nordero.ini";
+            const string suffix = PatcherConstants.IniSuffix;
             // A search pattern with a three-letter extension also matches longer extensions that
             // begin with it, so the EndsWith test checks the suffix again. UI_ files are skipped
             // because they share a name with the plain character file.
@@ -43,7 +43,7 @@ namespace CalbeTra.Core
                 // Example: Bob_nordero.ini yields Bob, which the four-character minimum drops,
                 // while Arwen_nordero.ini yields Arwen.
                 var name = fileName.Substring(0, fileName.Length - suffix.Length);
-                if (name.Length >= 4)
+                if (name.Length >= PatcherConstants.MinCharNameLength)
                 {
                     names.Add(name);
                 }
@@ -58,7 +58,7 @@ namespace CalbeTra.Core
         public static bool IsValidCharName(string name)
         {
             return !string.IsNullOrWhiteSpace(name)
-                && name.Length >= 4
+                && name.Length >= PatcherConstants.MinCharNameLength
                 && ValidName.IsMatch(name);
         }
 
@@ -85,10 +85,10 @@ namespace CalbeTra.Core
                     return (false, "Invalid character name.");
                 }
 
-                var oldUi = Path.Combine(everquestDir, "UI_" + selectedChar + "_nordero.ini");
-                var oldChar = Path.Combine(everquestDir, selectedChar + "_nordero.ini");
-                var newUi = Path.Combine(everquestDir, "UI_" + newCharName + "_nordero.ini");
-                var newChar = Path.Combine(everquestDir, newCharName + "_nordero.ini");
+                var oldUi = Path.Combine(everquestDir, "UI_" + selectedChar + PatcherConstants.IniSuffix);
+                var oldChar = Path.Combine(everquestDir, selectedChar + PatcherConstants.IniSuffix);
+                var newUi = Path.Combine(everquestDir, "UI_" + newCharName + PatcherConstants.IniSuffix);
+                var newChar = Path.Combine(everquestDir, newCharName + PatcherConstants.IniSuffix);
 
                 if (!File.Exists(oldUi))
                 {

@@ -90,7 +90,7 @@ namespace CalbeTra.Core
                     _log.Info("Created eqclient.ini with defaults.");
                 }
 
-                var soundValue = enableSound == 1 ? "TRUE" : "FALSE";
+                var soundValue = enableSound == 1 ? PatcherConstants.SoundTrue : PatcherConstants.SoundFalse;
                 var lines = File.ReadAllLines(eqclientFile);
                 var desired = "Sound=" + soundValue;
                 var hasSound = false;

@@ -30,7 +30,7 @@ namespace CalbeTra.Core
             // UpdateHost.EnsureTls runs before the client is created. The 120-second timeout
             // applies to each request made through this client.
             UpdateHost.EnsureTls();
-            var client = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
+            var client = new HttpClient { Timeout = TimeSpan.FromSeconds(PatcherConstants.DownloadTimeoutSeconds) };
             return client;
         }
 
@@ -44,7 +44,7 @@ namespace CalbeTra.Core
                     .ResolveBaseAsync(_http, _log, ct)
                     .ConfigureAwait(false);
                 var url = UpdateHost.BuildAssetUrl(
-                    baseUrl, "nordero_filelist.csv");
+                    baseUrl, PatcherConstants.CsvFilename);
                 // GetByteArrayAsync gets no token, so cancellation is seen only after the download
                 // ends. A cancelled call then writes nothing and returns false through the catch.
                 var data = await _http
@@ -74,7 +74,7 @@ namespace CalbeTra.Core
                     .ResolveBaseAsync(_http, _log, ct)
                     .ConfigureAwait(false);
                 var url = UpdateHost.BuildAssetUrl(
-                    baseUrl, "nordero_archive.csv");
+                    baseUrl, PatcherConstants.ArcFilename);
                 var text = await _http
                     .GetStringAsync(url)
                     .ConfigureAwait(false);

@@ -286,7 +286,7 @@ namespace CalbeTra.Core
             if (settings.AutoSplit == 1)
             {
                 report("Splitting Logs", -1, PatchProgressKind.Status);
-                _logSplit.SplitLogs(everquestDir, settings.LogSplitSize > 0 ? settings.LogSplitSize : 100);
+                _logSplit.SplitLogs(everquestDir, settings.LogSplitSize > 0 ? settings.LogSplitSize : PatcherConstants.DefaultLogSplitSize);
             }
 
             if (settings.RunAfterPatch != 1)
