@@ -37,8 +37,7 @@ namespace CalbeTra.Core
                 return null;
             }
 
-            var names = assembly.GetManifestResourceNames();
-            foreach (var name in names)
+            foreach (var name in assembly.GetManifestResourceNames())
             {
                 // Example: fileName eqclient.defaults.ini matches a resource named
                 // Some.Prefix.eqclient.defaults.ini. The first matching name in manifest order

@@ -30,8 +30,7 @@ namespace CalbeTra.Core
             // UpdateHost.EnsureTls runs before the client is created. The 120-second timeout
             // applies to each request made through this client.
             UpdateHost.EnsureTls();
-            var client = new HttpClient { Timeout = TimeSpan.FromSeconds(PatcherConstants.DownloadTimeoutSeconds) };
-            return client;
+            return new HttpClient { Timeout = TimeSpan.FromSeconds(PatcherConstants.DownloadTimeoutSeconds) };
         }
 
         public async Task<bool> DownloadFileListAsync(CancellationToken ct = default(CancellationToken))

@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 
 namespace CalbeTra.Core
 {
@@ -39,7 +40,7 @@ namespace CalbeTra.Core
             PatcherSettings settings,
             string csvPath = null,
             IProgress<PatchProgress> progress = null,
-            System.Threading.CancellationToken ct = default(System.Threading.CancellationToken))
+            CancellationToken ct = default(CancellationToken))
         {
             csvPath = csvPath ?? AppPaths.LocalCsvPath;
             var result = new FileStatusResult();

@@ -5,6 +5,7 @@
  * swaps it in. Failures are collected per file in ReplaceResult, and the run does not stop.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace CalbeTra.Core
@@ -13,8 +14,7 @@ namespace CalbeTra.Core
     {
         public bool AllSucceeded { get; set; }
         public int ReplacedCount { get; set; }
-        public System.Collections.Generic.List<string> FailedPaths { get; } =
-            new System.Collections.Generic.List<string>();
+        public List<string> FailedPaths { get; } = new List<string>();
     }
 
     public sealed class GameFileReplacer

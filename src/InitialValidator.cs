@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Newtonsoft.Json;
 
 namespace CalbeTra.Core
@@ -25,7 +26,7 @@ namespace CalbeTra.Core
         public List<string> Validate(
             string everquestDir,
             IProgress<PatchProgress> progress = null,
-            System.Threading.CancellationToken ct = default(System.Threading.CancellationToken))
+            CancellationToken ct = default(CancellationToken))
         {
             var hashes = LoadHashes();
             var mismatched = new List<string>();

@@ -53,7 +53,7 @@ namespace CalbeTra.Core
                     continue;
                 }
 
-                var characterName = LogSplitService.ExtractCharacterName(fileName);
+                var characterName = ExtractCharacterName(fileName);
                 int highest = GetHighestSplitNumber(Path.GetDirectoryName(path) ?? everquestDir, characterName);
                 int startSplit = highest + 1;
                 _log.Info("Splitting log file: " + path + ", Size: " + size + " bytes.");

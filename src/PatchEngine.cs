@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -56,7 +57,7 @@ namespace CalbeTra.Core
 
             try
             {
-                everquestDir = System.IO.Path.GetFullPath(everquestDir);
+                everquestDir = Path.GetFullPath(everquestDir);
                 settings.LastDirectory = everquestDir;
                 settings.RunAfterPatch = runAfterPatch ? 1 : 0;
 
@@ -247,7 +248,7 @@ namespace CalbeTra.Core
             {
                 ct.ThrowIfCancellationRequested();
 
-                bool installed = System.IO.File.Exists(System.IO.Path.Combine(everquestDir, name));
+                bool installed = File.Exists(Path.Combine(everquestDir, name));
                 bool shouldDownload = settings.RepatchAll != 0 || !installed;
 
                 if (!shouldDownload)
@@ -277,8 +278,8 @@ namespace CalbeTra.Core
 
         private void ApplyLocalEqConfig(string everquestDir, PatcherSettings settings)
         {
-            _eqConfig.ConfigureEqHost(System.IO.Path.Combine(everquestDir, "eqhost.txt"), settings.UseEqemu);
-            _eqConfig.ConfigureEqClient(System.IO.Path.Combine(everquestDir, "eqclient.ini"), settings.EnableSound);
+            _eqConfig.ConfigureEqHost(Path.Combine(everquestDir, "eqhost.txt"), settings.UseEqemu);
+            _eqConfig.ConfigureEqClient(Path.Combine(everquestDir, "eqclient.ini"), settings.EnableSound);
         }
 
         private void FinalizeAfterPatch(string everquestDir, PatcherSettings settings, Action<string, double, PatchProgressKind> report)

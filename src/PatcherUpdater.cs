@@ -44,8 +44,7 @@ namespace CalbeTra.Core
 
         public async Task<bool> DownloadUpdateAsync(string latestVersion, string destFolder, CancellationToken ct = default(CancellationToken))
         {
-            int[] versionParts;
-            string versionTag = TryParseNumericParts(latestVersion, out versionParts)
+            string versionTag = TryParseNumericParts(latestVersion, out _)
                 ? latestVersion.Trim().Split(new[] { ' ', '\t' }, 2)[0].Split(new[] { '-' })[0]
                 : latestVersion.Trim().Replace(' ', '_');
             string destPath = Path.Combine(destFolder, "calbetra_" + versionTag + ".exe");
@@ -76,8 +75,7 @@ namespace CalbeTra.Core
 
         public static bool IsValidVersion(string version)
         {
-            int[] parts;
-            return TryParseNumericParts(version, out parts);
+            return TryParseNumericParts(version, out _);
         }
 
         public static bool IsGreater(string latest, string current)
